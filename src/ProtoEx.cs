@@ -1,4 +1,4 @@
-using CALTAVIA.Common;
+using FF.Common;
 using System;
 
 namespace CALTAVIA.ProtoEx

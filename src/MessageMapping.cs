@@ -112,6 +112,7 @@ namespace CALTAVIA.ProtoEx
         {
             cache.Clear();
             cache2.Clear();
+            ProtoExSchemaFactory.INS.Clear();
         }
     }
 

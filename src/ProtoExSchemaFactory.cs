@@ -77,6 +77,14 @@ namespace CALTAVIA.ProtoEx
             return schema;
         }
 
+        /// <summary>
+        /// Drops every cached message schema, so none outlives the registration it was built from.
+        /// </summary>
+        internal void Clear()
+        {
+            MESSAGE_SCHEMA_CACHE.Clear();
+        }
+
         private static readonly Dictionary<ProtoExID, MessageSchema>
                                      MESSAGE_SCHEMA_CACHE = new Dictionary<ProtoExID, MessageSchema>();
     }

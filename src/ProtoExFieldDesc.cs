@@ -397,6 +397,27 @@ namespace CALTAVIA.ProtoEx
             return null;
         }
 
+        /// <summary>
+        /// Turns a value read under this member's raw ID back into its type: the schemas hand
+        /// back sbyte, short, int or long, whose bits an unsigned member takes unchanged.
+        /// </summary>
+        public object ToFieldType(object value)
+        {
+            if (fieldType == typeof(byte)) {
+                return unchecked((byte)(sbyte)value);
+            }
+            else if (fieldType == typeof(ushort)) {
+                return unchecked((ushort)(short)value);
+            }
+            else if (fieldType == typeof(uint)) {
+                return unchecked((uint)(int)value);
+            }
+            else if (fieldType == typeof(ulong)) {
+                return unchecked((ulong)(long)value);
+            }
+            return value;
+        }
+
         public bool IsValid {
             get {
                 if (GetProtoExID() == ProtoExID.NULL) {

@@ -40,14 +40,13 @@ namespace CALTAVIA.ProtoEx
 
 		protected override int ToInt(object obj)
 		{
-			// Unboxes as sbyte, so a boxed byte throws InvalidCastException.
-			return Convert.ToInt32((sbyte)obj);
+			return obj is byte ? (byte)obj : Convert.ToInt32((sbyte)obj);
 		}
 
 		protected override object ToObject(int intValue)
 		{
-			// Throws OverflowException when the decoded value is outside -128 to 127.
-			return Convert.ToSByte(intValue);
+			// Keeps the low 8 bits as an sbyte; a byte member's descriptor turns them back.
+			return unchecked((sbyte)intValue);
 		}
 	}
 
@@ -160,7 +159,7 @@ namespace CALTAVIA.ProtoEx
 
 		protected override int ToInt(object obj)
 		{
-			return (int)obj;
+			return obj is uint ? unchecked((int)(uint)obj) : (int)obj;
 		}
 		protected override object ToObject(int intValue)
 		{
@@ -252,7 +251,7 @@ namespace CALTAVIA.ProtoEx
 
 		protected override long ToLong(object obj)
 		{
-			return (long)obj;
+			return obj is ulong ? unchecked((long)(ulong)obj) : (long)obj;
 		}
 
 		protected override object ToObject(long longValue)
@@ -356,7 +355,7 @@ namespace CALTAVIA.ProtoEx
 		public MessageSchema(MessageInfo info)
 		{
 			this.creater = info.Creater;
-			foreach(ProtoExFieldDesc desc in info.FieldDescList)
+			foreach(ProtoExFieldDesc desc in info.FieldDescList ?? new ProtoExFieldDesc[0])
 			{
 				// A later descriptor with the same FieldID replaces the earlier one.
 				fieldDescMap[desc.FieldID] = desc;
@@ -474,7 +473,7 @@ namespace CALTAVIA.ProtoEx
 				length -= readCount;
 
 				// 解析
-				fieldDesc.SetValue(obj, fieldValue);
+				fieldDesc.SetValue(obj, fieldDesc.ToFieldType(fieldValue));
 			}
 			
 			return memberIndex - index;
@@ -597,7 +596,7 @@ namespace CALTAVIA.ProtoEx
 					readCount = itemSchema.Deserialize(itemTag, data, memberIndex, ref value);
 					memberIndex += readCount;
 					length -= readCount;
-					list.Add(value);
+					list.Add(itemDesc.ToFieldType(value));
 				}
 			}
 			else
@@ -614,7 +613,7 @@ namespace CALTAVIA.ProtoEx
 					readCount = itemSchema.Deserialize(itemTag, data, memberIndex, ref value);
 					memberIndex += readCount;
 					length -= readCount;
-					list.Add(value);
+					list.Add(itemDesc.ToFieldType(value));
 				}
 			}
 			
@@ -635,12 +634,12 @@ namespace CALTAVIA.ProtoEx
 
 		protected override int ToInt(object obj)
 		{
-			return Convert.ToInt32((short)obj);
+			return obj is ushort ? (ushort)obj : Convert.ToInt32((short)obj);
 		}
 
 		protected override object ToObject(int intValue)
 		{
-			return Convert.ToInt16(intValue);
+			return unchecked((short)intValue);
 		}
 	}
 

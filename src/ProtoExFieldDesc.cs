@@ -65,9 +65,8 @@ namespace CALTAVIA.ProtoEx
                 }
 
                 if (isProperty) {
-                    // A property with no public getter returns null here, and the Invoke then
-                    // throws.
-                    var method = propertyInfo.GetGetMethod();
+                    // Non-public getters count too, as registration takes non-public members.
+                    var method = propertyInfo.GetGetMethod(true);
                     return method.Invoke(obj, P_0);
                 }
                 else {
@@ -82,7 +81,7 @@ namespace CALTAVIA.ProtoEx
                 }
 
                 if (isProperty) {
-                    var method = propertyInfo.GetSetMethod();
+                    var method = propertyInfo.GetSetMethod(true);
                     P_1[0] = value;
                     try {
                         // The exception is logged and then rethrown with its original stack.
@@ -226,10 +225,10 @@ namespace CALTAVIA.ProtoEx
 
         public bool IsList {
             get {
-                // Only concrete list classes qualify; an interface or abstract list type is
-                // treated as a non-list.
+                // Only concrete list classes qualify; an interface, abstract list type or array
+                // is treated as a non-list.
                 if (typeof(IList).IsAssignableFrom(fieldType) &&
-                    fieldType.IsClass && !fieldType.IsAbstract) {
+                    fieldType.IsClass && !fieldType.IsAbstract && !fieldType.IsArray) {
                     return true;
                 }
                 return false;

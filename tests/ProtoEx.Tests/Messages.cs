@@ -31,6 +31,8 @@ namespace CALTAVIA.ProtoEx.Tests
         [ProtoExField(10)] public byte[] Bytes;
         [ProtoExField(11)] public int IntProperty { get; set; }
         [ProtoExField(12)] public string StringProperty { get; set; }
+        [ProtoExField(13)] internal int InternalProperty { get; set; }
+        [ProtoExField(14)] public int[] Array;
     }
 
     [ProtoExContract(7)]

@@ -98,7 +98,8 @@ namespace CALTAVIA.ProtoEx.Tests
             var result = Wire.Read<AllTypes>(Wire.Bytes(new AllTypes() {
                 Bool = true, Char = '中', SByte = -100, Short = -30000, Int = int.MinValue,
                 Long = long.MinValue, Float = 1.5f, Double = -2.25, String = "héllo",
-                Bytes = new byte[] { 1, 2, 3 }, IntProperty = 7, StringProperty = "p"
+                Bytes = new byte[] { 1, 2, 3 }, IntProperty = 7, StringProperty = "p",
+                InternalProperty = 8, Array = new int[] { 1 }
             }));
 
             Assert.True(result.Bool);
@@ -113,6 +114,9 @@ namespace CALTAVIA.ProtoEx.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, result.Bytes);
             Assert.Equal(7, result.IntProperty);
             Assert.Equal("p", result.StringProperty);
+            Assert.Equal(8, result.InternalProperty);
+            // Arrays other than byte[] are not supported, so they are left out like other types.
+            Assert.Null(result.Array);
         }
 
         [Fact]

@@ -201,7 +201,8 @@ namespace CALTAVIA.ProtoEx
 
         public static int WriteBytes(ArraySegment<byte> source, byte[] bytes, int index)
         {
-            return WriteBytes(source.Array, source.Offset, bytes, index, source.Count);
+            // An empty segment from ReadBytes has a null Array, which BlockCopy rejects.
+            return WriteBytes(source.Array ?? new byte[0], source.Offset, bytes, index, source.Count);
         }
 
         public static int ReadTag(byte[] source, int index, out ProtoWireType dataType, out int fieldNumber)

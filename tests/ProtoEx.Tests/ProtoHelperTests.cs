@@ -105,6 +105,8 @@ namespace CALTAVIA.ProtoEx.Tests
             Assert.Equal(4, ProtoHelper.ReadBytes(buffer, 0, out segment));
             Assert.Same(buffer, segment.Array);
             Assert.Equal(new byte[] { 1, 2, 3 }, segment.ToArray());
+            ProtoHelper.ReadBytes(new byte[] { 0 }, 0, out segment);
+            Assert.Equal("00", Written(ProtoHelper.WriteBytes(segment, buffer, 0)));
         }
 
         [Fact]

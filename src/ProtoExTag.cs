@@ -132,13 +132,13 @@ namespace CALTAVIA.ProtoEx
 
         public static bool operator ==(ProtoExTag left, ProtoExTag right)
         {
-            // A null left side is never equal, even to null.
-            return ((object)left != null && left.Equals(right));
+            // Two nulls are equal; a null on one side only is not.
+            return ((object)left == null ? (object)right == null : left.Equals(right));
         }
 
         public static bool operator !=(ProtoExTag left, ProtoExTag right)
         {
-            return !((object)left != null) || !left.Equals(right);
+            return ((object)left == null ? (object)right != null : !left.Equals(right));
         }
         #endregion
     }

@@ -100,7 +100,10 @@ namespace CALTAVIA.ProtoEx.Tests
             Assert.True(tag == ProtoExTag.Create(ProtoExID.Create(5), true, FieldFormat.DEFAULT, 1));
             Assert.True(tag != ProtoExTag.Create(ProtoExID.Create(5), true, FieldFormat.DEFAULT, 2));
             ProtoExTag none = null;
-            Assert.False(none == null);
+            Assert.True(none == null);
+            Assert.False(none != null);
+            Assert.True(tag != null);
+            Assert.False(null == tag);
         }
     }
 }

@@ -14,15 +14,15 @@ namespace CALTAVIA.ProtoEx
             = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 
         private static Dictionary<ProtoExID, MessageInfo>
-            cache = new Dictionary<ProtoExID, MessageInfo>();
+            idCache = new Dictionary<ProtoExID, MessageInfo>();
         private static Dictionary<Type, MessageInfo>
-            cache2 = new Dictionary<Type, MessageInfo>();
+            typeCache = new Dictionary<Type, MessageInfo>();
 
         public static void RegistType(Type type, ProtoExID protoExID = null)
         {
             // Registering a type again returns quietly, while a second type with the same ID
             // throws below.
-            if (cache2.ContainsKey(type)) {
+            if (typeCache.ContainsKey(type)) {
                 return;
             }
 
@@ -40,7 +40,7 @@ namespace CALTAVIA.ProtoEx
             }
             // IDs are compared by number and raw flag, so two distinct ID instances with equal
             // numbers still count as a repeat.
-            if (cache.ContainsKey(protoExID)) {
+            if (idCache.ContainsKey(protoExID)) {
                 throw new ArgumentException("Registration repeated!! " + protoExID);
             }
 
@@ -78,8 +78,8 @@ namespace CALTAVIA.ProtoEx
 
             // Both maps are written only after every member descriptor is built, so an exception
             // above leaves nothing half-registered.
-            cache[protoExID] = info;
-            cache2[type] = info;
+            idCache[protoExID] = info;
+            typeCache[type] = info;
         }
 
         public static MessageInfo GetInfo(ProtoExID protoExID)
@@ -87,7 +87,7 @@ namespace CALTAVIA.ProtoEx
             if (!Has(protoExID)) {
                 return null;
             }
-            return cache[protoExID];
+            return idCache[protoExID];
         }
 
         public static MessageInfo GetInfo(Type type)
@@ -95,23 +95,23 @@ namespace CALTAVIA.ProtoEx
             if (!Has(type)) {
                 return null;
             }
-            return cache2[type];
+            return typeCache[type];
         }
 
         public static bool Has(ProtoExID protoExID)
         {
-            return cache.ContainsKey(protoExID);
+            return idCache.ContainsKey(protoExID);
         }
 
         public static bool Has(Type type)
         {
-            return cache2.ContainsKey(type);
+            return typeCache.ContainsKey(type);
         }
 
         public static void Clear()
         {
-            cache.Clear();
-            cache2.Clear();
+            idCache.Clear();
+            typeCache.Clear();
             ProtoExSchemaFactory.INS.Clear();
         }
     }

@@ -13,11 +13,11 @@ namespace CALTAVIA.ProtoEx
         public class FieldAccessor
         {
             /// <summary>
-            /// These argument arrays are shared by all instances; P_1 is overwritten on every set,
-            /// so setters are not reentrant or thread-safe.
+            /// These argument arrays are shared by all instances; SETTER_ARGS is overwritten on every
+            /// set, so setters are not reentrant or thread-safe.
             /// </summary>
-            private static readonly object[] P_0 = new object[0];
-            private static readonly object[] P_1 = new object[1];
+            private static readonly object[] EMPTY_ARGS = new object[0];
+            private static readonly object[] SETTER_ARGS = new object[1];
 
             private bool isProperty;
             private FieldInfo fieldInfo;
@@ -67,7 +67,7 @@ namespace CALTAVIA.ProtoEx
                 if (isProperty) {
                     // Non-public getters count too, as registration takes non-public members.
                     var method = propertyInfo.GetGetMethod(true);
-                    return method.Invoke(obj, P_0);
+                    return method.Invoke(obj, EMPTY_ARGS);
                 }
                 else {
                     return fieldInfo.GetValue(obj);
@@ -82,10 +82,10 @@ namespace CALTAVIA.ProtoEx
 
                 if (isProperty) {
                     var method = propertyInfo.GetSetMethod(true);
-                    P_1[0] = value;
+                    SETTER_ARGS[0] = value;
                     try {
                         // The exception is logged and then rethrown with its original stack.
-                        method.Invoke(obj, P_1);
+                        method.Invoke(obj, SETTER_ARGS);
                     }
                     catch (Exception e) {
                         this.Error(e);
@@ -335,7 +335,7 @@ namespace CALTAVIA.ProtoEx
             return ProtoExID.NULL;
         }
 
-        private static readonly Type[] T_0 = new Type[0];
+        private static readonly Type[] EMPTY_TYPES = new Type[0];
 
         public object GetDefaultValue()
         {
@@ -384,7 +384,7 @@ namespace CALTAVIA.ProtoEx
             }
             else if (IsList) {
                 // Requires a public parameterless constructor on the list type.
-                return fieldType.GetConstructor(T_0).Invoke(null);
+                return fieldType.GetConstructor(EMPTY_TYPES).Invoke(null);
             }
             else if (IsMap) {
                 return null;

@@ -22,10 +22,10 @@ namespace CALTAVIA.ProtoEx
             // A low bit of 0 means raw, as the inverse of the writer.
             raw = !Convert.ToBoolean(value & 1);
             value >>= 1;
-            var val2 = value & 3;
+            var formatValue = value & 3;
             // An undefined format value falls back to DEFAULT instead of throwing.
-            if (Enum.IsDefined(typeof(FieldFormat), val2)) {
-                format = (FieldFormat)val2;
+            if (Enum.IsDefined(typeof(FieldFormat), formatValue)) {
+                format = (FieldFormat)formatValue;
             }
             else {
                 format = FieldFormat.DEFAULT;

@@ -443,9 +443,9 @@ namespace CALTAVIA.ProtoEx
 					if(fieldTag.ID.Raw && !fieldTag.ID.HasSize)
 					{
 						// 丢弃无长度标识的原始数据
-						ProtoExSchema unknow = ProtoExSchemaFactory.INS.Produce(fieldTag, null);
-						object foo = null;
-						readCount = unknow.Deserialize(fieldTag, data, memberIndex, ref foo);
+						ProtoExSchema unknownSchema = ProtoExSchemaFactory.INS.Produce(fieldTag, null);
+						object discarded = null;
+						readCount = unknownSchema.Deserialize(fieldTag, data, memberIndex, ref discarded);
 						memberIndex += readCount;
 						length -= readCount;
 					}
@@ -514,24 +514,24 @@ namespace CALTAVIA.ProtoEx
 			{
 				ProtoExTag itemTag = ProtoExTag.Create(itemDesc.GetProtoExID(), itemDesc.IsExplicitType, itemDesc.Format, 0);
 				ProtoExSchema itemSchema = ProtoExSchemaFactory.INS.Produce(itemTag, itemDesc);
-				foreach(object foo in list)
+				foreach(object item in list)
 				{
-					writeCount = itemSchema.Serialize(itemTag, foo, content, buffer, metaIndex);
+					writeCount = itemSchema.Serialize(itemTag, item, content, buffer, metaIndex);
 					metaIndex += writeCount;
 				}
 			}
 			else
 			{
-				foreach(object foo in list)
+				foreach(object item in list)
 				{
 					// The descriptor is built from each element's own value, so unpacked lists can
 					// hold items of different runtime types.
-					ProtoExFieldDesc fieldDesc = ProtoExFieldDesc.Create(foo, 0, itemDesc.Format, itemDesc.IsUnpacked, itemDesc.IsExplicitType, itemDesc.IsExplicitTypeElement);
+					ProtoExFieldDesc fieldDesc = ProtoExFieldDesc.Create(item, 0, itemDesc.Format, itemDesc.IsUnpacked, itemDesc.IsExplicitType, itemDesc.IsExplicitTypeElement);
 					if(!fieldDesc.IsValid)
 					{
 						// An element that gets no valid descriptor stops the whole list from being
 						// written.
-						throw new Exception("Not supported item!! " + foo);
+						throw new Exception("Not supported item!! " + item);
 					}
 
 					ProtoExTag itemTag = ProtoExTag.Create(fieldDesc.GetProtoExID(), fieldDesc.IsExplicitType, fieldDesc.Format, 0);
@@ -539,7 +539,7 @@ namespace CALTAVIA.ProtoEx
 					writeCount = ProtoExHelper.WriteExTag(itemTag, buffer, metaIndex);
 					content.Add(buffer, metaIndex, writeCount);
 					metaIndex += writeCount;
-					writeCount = fieldSchema.Serialize(itemTag, foo, content, buffer, metaIndex);
+					writeCount = fieldSchema.Serialize(itemTag, item, content, buffer, metaIndex);
 					metaIndex += writeCount;
 				}
 			}

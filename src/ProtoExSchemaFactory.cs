@@ -42,8 +42,8 @@ namespace CALTAVIA.ProtoEx
                     case RawProtoExID.REPEATED:
                         // A repeated schema is built fresh each time and needs a list descriptor;
                         // a null fieldDesc throws.
-                        var isdesc = fieldDesc.CreateListItemDesc();
-                        return new RepeatedSchema(fieldDesc, isdesc);
+                        var itemDesc = fieldDesc.CreateListItemDesc();
+                        return new RepeatedSchema(fieldDesc, itemDesc);
                     default:
                         break;
                 }

@@ -289,45 +289,45 @@ namespace CALTAVIA.ProtoEx
 		/// </summary>
 		public static int ReadVariant(byte[] source, int index, bool zigzag, out int value)
 		{
-			int value1, readCount = index;
+			int result, readCount = index;
 			sbyte byte8 = (sbyte)source[readCount++];
 			if (byte8 >= 0) {
 				// Single-byte fast path for values 0 to 127.
 				value = zigzag ? Zag((uint)byte8) : byte8;
 				return readCount - index;
 			}
-			value1 = byte8 & 0x7F;
+			result = byte8 & 0x7F;
 			if ((byte8 = (sbyte)source[readCount++]) >= 0)
 			{
-				value1 |= byte8 << 7;
+				result |= byte8 << 7;
 			}
 			else
 			{
-				value1 |= (byte8 & 0x7F) << 7;
+				result |= (byte8 & 0x7F) << 7;
 				if ((byte8 = (sbyte)source[readCount++]) >= 0)
 				{
-					value1 |= byte8 << 14;
+					result |= byte8 << 14;
 				}
 				else
 				{
-					value1 |= (byte8 & 0x7F) << 14;
+					result |= (byte8 & 0x7F) << 14;
 					if ((byte8 = (sbyte)source[readCount++]) >= 0)
 					{
-						value1 |= byte8 << 21;
+						result |= byte8 << 21;
 					}
 					else
 					{
-						value1 |= (byte8 & 0x7F) << 21;
+						result |= (byte8 & 0x7F) << 21;
 						// The fifth byte contributes only its low 4 bits to a 32-bit result; the
 						// higher bits shift out.
-						value1 |= (byte8 = (sbyte)source[readCount++]) << 28;
+						result |= (byte8 = (sbyte)source[readCount++]) << 28;
 						if (byte8 < 0)
 						{
 							// Discard upper 32 bits.
 							for (int i = 0; i < 5; i++)
 							{
 								if ((sbyte)source[readCount++] >= 0) {
-									value = zigzag ? Zag((uint)value1) : value1;
+									value = zigzag ? Zag((uint)result) : result;
 									return readCount - index;
 								}
 							}
@@ -338,7 +338,7 @@ namespace CALTAVIA.ProtoEx
 					}
 				}
 			}
-			value = zigzag ? Zag((uint)value1) : value1;
+			value = zigzag ? Zag((uint)result) : result;
 			return readCount - index;
 		}
 

@@ -29,12 +29,12 @@ namespace CALTAVIA.ProtoEx
 
             private FieldAccessor() { }
 
-            public static ProtoExFieldDesc.FieldAccessor Create()
+            public static FieldAccessor Create()
             {
                 return new FieldAccessor();
             }
 
-            public static ProtoExFieldDesc.FieldAccessor Create(FieldInfo fieldInfo)
+            public static FieldAccessor Create(FieldInfo fieldInfo)
             {
                 return new FieldAccessor() {
                     fieldInfo = fieldInfo,
@@ -43,7 +43,7 @@ namespace CALTAVIA.ProtoEx
                 };
             }
 
-            public static ProtoExFieldDesc.FieldAccessor Create(PropertyInfo propertyInfo)
+            public static FieldAccessor Create(PropertyInfo propertyInfo)
             {
                 return new FieldAccessor() {
                     propertyInfo = propertyInfo,

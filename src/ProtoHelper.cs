@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Diagnostics.CodeAnalysis;
 
 namespace CALTAVIA.ProtoEx
 {

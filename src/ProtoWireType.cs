@@ -1,8 +1,4 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
-using FF.Common;
-
-using BytesSegment = System.ArraySegment<byte>;
 
 namespace CALTAVIA.ProtoEx
 {

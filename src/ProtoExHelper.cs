@@ -58,13 +58,11 @@ namespace CALTAVIA.ProtoEx
         public static int ReadExTag(byte[] source, int index, out ProtoExTag tag)
         {
             var size = index;
-            int value;
+            int leftValue, rightValue;
 
             // left-value
-            size += ProtoHelper.ReadVariant(source, size, false, out value);
-            var leftValue = value;
-            size += ProtoHelper.ReadVariant(source, size, false, out value);
-            var rightValue = value;
+            size += ProtoHelper.ReadVariant(source, size, false, out leftValue);
+            size += ProtoHelper.ReadVariant(source, size, false, out rightValue);
             tag = ProtoExTag.Create(leftValue, rightValue);
             return size - index;
         }
